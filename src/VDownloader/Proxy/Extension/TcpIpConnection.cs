@@ -1,0 +1,80 @@
+using System;
+using System.Net;
+using SharpPcap;
+using PacketDotNet;
+
+namespace VDownloader.Proxy.Extension
+{
+    /// <summary>
+    /// Identifies a TCP connection by its two endpoints, whichever direction the packet went.
+    /// </summary>
+    public class TcpIpConnection
+    {
+        public IPAddress SourceIp
+        {
+            get;
+            private set;
+        }
+        public UInt16 SourcePort
+        {
+            get;
+            private set;
+        }
+        public IPAddress DestinationIp
+        {
+            get;
+            private set;
+        }
+        public UInt16 DestinationPort
+        {
+            get;
+            private set;
+        }
+
+        public PcapDevice Device
+        {
+            get;
+            private set;
+
+        }
+
+        /// <summary>
+        /// Throws if the IP payload is not a TCP packet.
+        /// </summary>
+        public TcpIpConnection(IpPacket packet, PcapDevice device)
+        {
+            SourceIp = packet.SourceAddress;
+            DestinationIp = packet.DestinationAddress;
+            TcpPacket tcpPacket = (TcpPacket)packet.PayloadPacket;
+            SourcePort = tcpPacket.SourcePort;
+            DestinationPort = tcpPacket.DestinationPort;
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (!(obj is TcpIpConnection))
+                return false;
+
+            TcpIpConnection other = (TcpIpConnection)obj;
+            // Swapped endpoints also compare equal, so a request and its reply map to the same
+            // connection.
+            bool retVal = ((other.SourceIp.Equals(this.SourceIp) &&
+                    other.SourcePort == this.SourcePort &&
+                    other.DestinationIp.Equals(this.DestinationIp) &&
+                    other.DestinationPort == this.DestinationPort) ||
+                    (other.SourceIp.Equals(this.DestinationIp) &&
+                    other.SourcePort == this.DestinationPort &&
+                    other.DestinationIp.Equals(this.SourceIp) &&
+                    other.DestinationPort == this.SourcePort));
+
+            return retVal;
+        }
+
+        public override int GetHashCode()
+        {
+            // XOR does not depend on order, so swapping source and destination gives the same
+            // hash, as Equals requires.
+            return (((SourceIp.GetHashCode() ^ SourcePort.GetHashCode()).GetHashCode()) ^ ((DestinationIp.GetHashCode() ^ DestinationPort.GetHashCode())).GetHashCode());
+        }
+    }
+}

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using SharpPcap;
+using SharpPcap.LibPcap;
 using PacketDotNet;
 
 namespace VDownloader.Proxy.Extension
@@ -41,7 +42,7 @@ namespace VDownloader.Proxy.Extension
         /// <summary>
         /// Throws if the IP payload is not a TCP packet.
         /// </summary>
-        public TcpIpConnection(IpPacket packet, PcapDevice device)
+        public TcpIpConnection(IPPacket packet, ICaptureDevice device)
         {
             SourceIp = packet.SourceAddress;
             DestinationIp = packet.DestinationAddress;

@@ -8,6 +8,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using SharpPcap;
+using SharpPcap.LibPcap;
 using PacketDotNet;
 using VDownloader.Proxy.Works;
 using NLog;
@@ -28,7 +29,7 @@ namespace VDownloader.Proxy.Extension
         /// response packets reach the same parser.
         /// </summary>
         static private Dictionary<TcpIpConnection, TcpParser> connections = new Dictionary<TcpIpConnection, TcpParser>();
-        private LivePcapDeviceList devices;
+        private LibPcapLiveDeviceList devices;
         private static Logger logger = LogManager.GetCurrentClassLogger();
         private ICache cacheManager;
 
@@ -48,7 +49,7 @@ namespace VDownloader.Proxy.Extension
             if (this.IsStarted)
                 return;
 
-            devices = LivePcapDeviceList.New();
+            devices = LibPcapLiveDeviceList.New();
             foreach (PcapDevice device in devices)
             {
                 try
@@ -74,14 +75,12 @@ namespace VDownloader.Proxy.Extension
                     device.StartCapture();
 
                     // Counts only adapters that reached StartCapture. An adapter that throws is
-                    // logged and skipped, and leaves IsStarted false until a later adapter
-                    // succeeds.
+                    // logged and skipped, and leaves IsStarted as it is.
                     DeviceListened++;
                 }
                 catch (Exception ex)
                 {
                     logger.DebugException("Unable to start TcpListener", ex);
-                    this.IsStarted = false;
                 }
             }
         }
@@ -124,15 +123,15 @@ namespace VDownloader.Proxy.Extension
         /// Raised on each adapter's capture thread, so several calls may run at once; the
         /// connection table is locked for that reason.
         /// </summary>
-        void device_OnPacketArrival(object sender, CaptureEventArgs packet)
+        void device_OnPacketArrival(object sender, PacketCapture packet)
         {
             logger.Trace("device_OnPacketArrival");
-            byte[] data = packet.Packet.Data;
+            byte[] data = packet.GetPacket().Data;
             try
             {
                 // A non-Ethernet frame makes this cast throw; it is logged and the packet dropped.
                 // IPv6 and non-TCP packets fall through unhandled.
-                EthernetPacket ethernetPacket = (EthernetPacket)Packet.ParsePacket(packet.Packet);
+                EthernetPacket ethernetPacket = (EthernetPacket)packet.GetPacket().GetPacket();
 
                 if (typeof(IPv4Packet).IsInstanceOfType(ethernetPacket.PayloadPacket))
                 {
@@ -156,7 +155,7 @@ namespace VDownloader.Proxy.Extension
             }
         }
 
-        private void TCPIPPacketReceived(IPv4Packet ipPacket, PcapDevice device)
+        private void TCPIPPacketReceived(IPv4Packet ipPacket, ICaptureDevice device)
         {
             logger.Trace("TCPIPPacketReceived");
             TcpPacket tcpPacket = (TcpPacket)ipPacket.PayloadPacket;
@@ -185,7 +184,7 @@ namespace VDownloader.Proxy.Extension
                     // A stream counts as complete only when the server sends FIN, since the video
                     // data flows from server to client; a FIN from the client alone keeps the
                     // parser.
-                    tcpRecon.ReassemblePacket(ipPacket, tcpPacket.Fin && !clientPacket);
+                    tcpRecon.ReassemblePacket(ipPacket, tcpPacket.Finished && !clientPacket);
                 }
                 catch (Exception ex)
                 {
@@ -194,7 +193,7 @@ namespace VDownloader.Proxy.Extension
                 }
                 // A reassembly error also ends the connection, so a broken stream is not
                 // continued.
-                if ((tcpPacket.Fin && !clientPacket) || flag)
+                if ((tcpPacket.Finished && !clientPacket) || flag)
                 {
                     tcpRecon.Close(false);
 

@@ -69,7 +69,9 @@ namespace VDownloader.Proxy.Extension
                     // missed.
                     device.OnPacketArrival +=
                             new PacketArrivalEventHandler(device_OnPacketArrival);
-                    device.Open();
+                    // lo and adapters with segmentation offload hand over frames larger than 64 KiB,
+                    // which the default snap length would cut; the default buffer drops bursts.
+                    device.Open(new DeviceConfiguration { Snaplen = 262144, BufferSize = 64 << 20 });
                     device.Filter = "ip and tcp";
                     this.IsStarted = true;
                     device.StartCapture();

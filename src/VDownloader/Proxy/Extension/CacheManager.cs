@@ -61,9 +61,10 @@ namespace VDownloader.Proxy.Extension
         {
             lock (streams)
             {
+                // As in the page handler's map, the first page that lists a mirror keeps it.
                 foreach (ResourceLocation mirror in mirrors)
                 {
-                    titles[mirror.URL] = title;
+                    titles.TryAdd(mirror.URL, title);
                 }
             }
         }

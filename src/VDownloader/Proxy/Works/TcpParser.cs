@@ -116,9 +116,9 @@ namespace VDownloader.Proxy.Works
             direction.Header.Clear();
             string[] startLine = lines[0].Split(' ');
             Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string line in lines.Skip(1).Where(l => l.Contains(':')))
+            foreach (string[] field in lines.Skip(1).Select(l => l.Split(':', 2)).Where(f => f.Length == 2))
             {
-                headers[line.Substring(0, line.IndexOf(':')).Trim()] = line.Substring(line.IndexOf(':') + 1).Trim();
+                headers[field[0].Trim()] = field[1].Trim();
             }
             long contentLength = headers.TryGetValue("Content-Length", out string length) ? long.Parse(length) : -1;
 

@@ -128,12 +128,13 @@ namespace VDownloader.Proxy.Extension
         void device_OnPacketArrival(object sender, PacketCapture packet)
         {
             logger.Trace("device_OnPacketArrival");
-            byte[] data = packet.GetPacket().Data;
+            RawCapture rawCapture = packet.GetPacket();
+            byte[] data = rawCapture.Data;
             try
             {
                 // A non-Ethernet frame makes this cast throw; it is logged and the packet dropped.
                 // IPv6 and non-TCP packets fall through unhandled.
-                EthernetPacket ethernetPacket = (EthernetPacket)packet.GetPacket().GetPacket();
+                EthernetPacket ethernetPacket = (EthernetPacket)rawCapture.GetPacket();
 
                 if (typeof(IPv4Packet).IsInstanceOfType(ethernetPacket.PayloadPacket))
                 {

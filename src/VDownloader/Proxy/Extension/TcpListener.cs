@@ -110,9 +110,13 @@ namespace VDownloader.Proxy.Extension
                 }
             }
 
-            // Parsers are dropped so a restart begins without partial streams.
+            // Parsers are closed and dropped so a restart begins without partial streams.
             if (connections != null)
+            {
+                foreach (TcpParser tcpRecon in connections.Values)
+                    DestroyTcpParser(tcpRecon);
                 connections.Clear();
+            }
         }
 
         public bool IsStarted

@@ -49,6 +49,7 @@ namespace VDownloader.Proxy.Extension
             TcpPacket tcpPacket = (TcpPacket)packet.PayloadPacket;
             SourcePort = tcpPacket.SourcePort;
             DestinationPort = tcpPacket.DestinationPort;
+            Device = (PcapDevice)device;
         }
 
         public override bool Equals(object obj)

@@ -140,13 +140,10 @@ namespace VDownloader.Proxy.Extension
                 // IPv6 and non-TCP packets fall through unhandled.
                 EthernetPacket ethernetPacket = (EthernetPacket)rawCapture.GetPacket();
 
-                if (typeof(IPv4Packet).IsInstanceOfType(ethernetPacket.PayloadPacket))
+                if (ethernetPacket.PayloadPacket is IPv4Packet ipPacket)
                 {
-                    IPv4Packet ipPacket = (IPv4Packet)ethernetPacket.PayloadPacket;
-
-                    if (typeof(TcpPacket).IsInstanceOfType(ipPacket.PayloadPacket))
+                    if (ipPacket.PayloadPacket is TcpPacket tcpPacket)
                     {
-                        TcpPacket tcpPacket = (TcpPacket)ipPacket.PayloadPacket;
                         // Only ports 80 and 8080 are kept, in either direction.
                         if (tcpPacket.DestinationPort == 80
                             || tcpPacket.DestinationPort == 8080
@@ -185,7 +182,7 @@ namespace VDownloader.Proxy.Extension
                 else
                     tcpRecon = connections[connection];
 
-                var flag = false;
+                bool reassemblyFailed = false;
                 try
                 {
                     // A stream counts as complete only when the server sends FIN, since the video
@@ -196,11 +193,11 @@ namespace VDownloader.Proxy.Extension
                 catch (Exception ex)
                 {
                     logger.DebugException("Packet reassemble error", ex);
-                    flag = true;
+                    reassemblyFailed = true;
                 }
                 // A reassembly error also ends the connection, so a broken stream is not
                 // continued.
-                if ((tcpPacket.Finished && !clientPacket) || flag)
+                if ((tcpPacket.Finished && !clientPacket) || reassemblyFailed)
                 {
                     tcpRecon.Close(false);
 
@@ -256,7 +253,7 @@ namespace VDownloader.Proxy.Extension
             IList<TcpIpConnection> connectionKeys = new List<TcpIpConnection>();
             // The cutoff is ten minutes ago: a parser idle for 11 minutes is removed, one idle for
             // 9 minutes is kept.
-            DateTime now = DateTime.Now.Subtract(new TimeSpan(0, 10, 0));
+            DateTime cutoff = DateTime.Now.Subtract(new TimeSpan(0, 10, 0));
             lock (connections)
             {
                 try
@@ -266,7 +263,7 @@ namespace VDownloader.Proxy.Extension
                     foreach (TcpIpConnection key in connections.Keys)
                     {
                         TcpParser tcpRecon = connections[key];
-                        if (tcpRecon.LastActivity < now)
+                        if (tcpRecon.LastActivity < cutoff)
                         {
                             connectionKeys.Add(key);
                         }

@@ -54,29 +54,26 @@ namespace VDownloader.Proxy.Extension
 
         public override bool Equals(object obj)
         {
-            if (!(obj is TcpIpConnection))
+            if (!(obj is TcpIpConnection other))
                 return false;
 
-            TcpIpConnection other = (TcpIpConnection)obj;
             // Swapped endpoints also compare equal, so a request and its reply map to the same
             // connection.
-            bool retVal = ((other.SourceIp.Equals(this.SourceIp) &&
+            return (other.SourceIp.Equals(this.SourceIp) &&
                     other.SourcePort == this.SourcePort &&
                     other.DestinationIp.Equals(this.DestinationIp) &&
                     other.DestinationPort == this.DestinationPort) ||
                     (other.SourceIp.Equals(this.DestinationIp) &&
                     other.SourcePort == this.DestinationPort &&
                     other.DestinationIp.Equals(this.SourceIp) &&
-                    other.DestinationPort == this.SourcePort));
-
-            return retVal;
+                    other.DestinationPort == this.SourcePort);
         }
 
         public override int GetHashCode()
         {
             // XOR does not depend on order, so swapping source and destination gives the same
             // hash, as Equals requires.
-            return (((SourceIp.GetHashCode() ^ SourcePort.GetHashCode()).GetHashCode()) ^ ((DestinationIp.GetHashCode() ^ DestinationPort.GetHashCode())).GetHashCode());
+            return SourceIp.GetHashCode() ^ SourcePort.GetHashCode() ^ DestinationIp.GetHashCode() ^ DestinationPort.GetHashCode();
         }
     }
 }

@@ -9,6 +9,6 @@ namespace VD.Core.Video
 
         public ResourceLocation MappedURL { get; set; }
 
-        public string Titile { get; set; }
+        public string Title { get; set; }
     }
 }

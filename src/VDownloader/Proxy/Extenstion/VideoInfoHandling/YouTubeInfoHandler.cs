@@ -124,9 +124,9 @@ namespace VDownloader.Proxy.Extenstion.VideoInfoHandling
                         }
 
                         actualVideoInfo.MappedURL = new ResourceLocation(requestedURL);
-                        actualVideoInfo.Titile = TextUtil.JustAfter(pageData, "<meta name=\"title\" content=\"", @""">");
+                        actualVideoInfo.Title = TextUtil.JustAfter(pageData, "<meta name=\"title\" content=\"", @""">");
 
-                        SetCacheItem(actualVideoInfo.Mirrors, requestedURL, actualVideoInfo.Titile);
+                        SetCacheItem(actualVideoInfo.Mirrors, requestedURL, actualVideoInfo.Title);
                     }
                 }
             }
@@ -168,11 +168,10 @@ namespace VDownloader.Proxy.Extenstion.VideoInfoHandling
                 Uri y_uri = new Uri(y);
                 NameValueCollection y_parsedQS = HttpUtility.ParseQueryString(y_uri.Query);
 
-                var result = x_uri.Host == y_uri.Host &&
+                return x_uri.Host == y_uri.Host &&
                         x_parsedQS.Get("signature") == y_parsedQS.Get("signature") &&
                         x_parsedQS.Get("id") == y_parsedQS.Get("id") &&
                         x_parsedQS.Get("expire") == y_parsedQS.Get("expire");
-                return result;
             }
 
             public int GetHashCode(string obj)
